@@ -4,9 +4,6 @@ using OvrPager.Engine.Contacts;
 
 namespace OvrPager.Engine.Backup;
 
-/// <summary>Outcome of a restore: who the restored identity is and how many contacts were re-added.</summary>
-public sealed record RestoreSummary(string DisplayName, int ContactsRestored);
-
 /// <summary>
 /// Ties the identity + contacts together into an exportable bundle and brings it back. This is the
 /// journey-friendly escape hatch for PLAIN (non-roaming) installs: export before you travel, restore on the

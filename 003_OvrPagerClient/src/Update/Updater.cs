@@ -45,13 +45,13 @@ public static class Updater {
         // Only the outcomes listed here stop the check; any other outcome falls through to the
         // install path.
         switch (outcome) {
-            case UpdateOutcome.UpToDate:
+            case UpdateOutcome.NotNewer:
                 Console.WriteLine($"  You're up to date (v{CurrentVersion}).");
                 return false;
-            case UpdateOutcome.StaleManifest:
+            case UpdateOutcome.Stale:
                 Console.WriteLine("  Update REJECTED: the manifest is stale (too old). Ignoring it.");
                 return false;
-            case UpdateOutcome.FutureManifest:
+            case UpdateOutcome.FuturePubDate:
                 Console.WriteLine("  Update REJECTED: the manifest is implausibly future-dated. Ignoring it.");
                 return false;
             case UpdateOutcome.BadVersion:
