@@ -838,7 +838,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
                     StartChannelTimer();
                     ChannelRecordStatus = $"● Talking to #{lobby?.Name} — release to send";
                     break;
-                case RecordState.Processing:
+                case RecordState.Sending:
                     IsChannelRecording = false;
                     StopChannelTimer();
                     ChannelRecordStatus = "Sending to the channel…";
@@ -1009,7 +1009,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         Post(() =>
         {
             // DND suppresses only the auto-play; it never silences the inbox.
-            Log(DoNotDisturb ? $"▼ Voice from {c.Name} — (DND on; auto-play suppression is pending an Engine hook)." : $"▼ Voice from {c.Name}");
+            Log(DoNotDisturb ? $"▼ Voice from {c.Name} — (DND on; not played)." : $"▼ Voice from {c.Name}");
             // Tiles are matched by PublicKeyB64, because Contacts holds its own view models, not
             // the engine's Contact objects.
             ContactViewModel? vm = Contacts.FirstOrDefault(x => x.PublicKeyB64 == c.PublicKeyB64);
@@ -1047,7 +1047,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
                     IsRecording = true; NowTalkingName = c?.Name ?? "";
                     StartTileRecording(c);
                     RecordStatus = $"● Talking to {c?.Name} — release to send"; break;
-                case RecordState.Processing:
+                case RecordState.Sending:
                     IsRecording = false; StopTileRecording();
                     RecordStatus = "Sending…"; break;
                 case RecordState.Sent:

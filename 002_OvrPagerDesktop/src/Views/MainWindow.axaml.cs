@@ -10,8 +10,11 @@ using System;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
+using Avalonia.Markup.Xaml;
+using Avalonia.Platform.Storage;
 using OvrPager.Desktop.ViewModels;
 
 namespace OvrPager.Desktop.Views;
@@ -40,6 +43,12 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
+        // The request cards (MainWindow.2) and the channel tiles (MainWindow.4) are built in code.
+        RequestsList.ItemsPanel = new FuncTemplate<Panel?>(BuildRequestGridPanel);
+        RequestsList.ItemTemplate = new FuncDataTemplate<PendingRequestViewModel>((_, _) => BuildRequestCard());
+        var root = new RootProvider(this);
+        ChannelsList.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)XamlClosure_2.Build_4(root));
+        ChannelsList.ItemTemplate = new FuncDataTemplate<LobbyViewModel>((_, _) => (Control)XamlClosure_2.Build_5(root));
         // Tunnel routing lets the window see keys before the focused control does, and marking
         // space handled keeps it from going on to that control.
         AddHandler(KeyDownEvent, OnKeyDown, RoutingStrategies.Tunnel);
@@ -211,4 +220,12 @@ public partial class MainWindow : Window
     }
 
     private bool IsTextInputFocused() => FocusManager?.GetFocusedElement() is TextBox;
+
+    /// <summary>Hands this window to MainWindow.4's builders as their root object.</summary>
+    private sealed class RootProvider(MainWindow window) : IServiceProvider, IRootObjectProvider
+    {
+        public object RootObject => window;
+        public object IntermediateRootObject => window;
+        public object? GetService(Type serviceType) => serviceType == typeof(IRootObjectProvider) ? this : null;
+    }
 }
