@@ -1034,8 +1034,8 @@ public partial class MainViewModel : ObservableObject, IDisposable
     }
 
     /// <summary>
-    /// Every state except Recording stops the tile timer. Sent captures _recordingTile before
-    /// StopTileRecording nulls it, so the tile that was recording gets the sent flash.
+    /// Every state except Recording stops the tile timer. Sending already let go of _recordingTile,
+    /// so Sent finds the tile by the contact's key to give it the sent flash.
     /// </summary>
     private void OnRecordStateChanged(Contact c, RecordState s)
     {
@@ -1052,7 +1052,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
                     RecordStatus = "Sending…"; break;
                 case RecordState.Sent:
                     IsRecording = false;
-                    ContactViewModel? sentTile = _recordingTile;
+                    ContactViewModel? sentTile = _recordingTile ?? Contacts.FirstOrDefault(x => x.PublicKeyB64 == c?.PublicKeyB64);
                     StopTileRecording();
                     if (sentTile != null) FlashSent(sentTile);
                     RecordStatus = $"Sent to {c?.Name} ✓"; Log($"▲ Sent to {c?.Name}");

@@ -115,10 +115,13 @@ public partial class MainWindow : Avalonia.Controls.Window
         {
             button.Classes.Add(accentClass);
         }
-        // The path climbs to the nearest ItemsControl ancestor, so all cards share one command
-        // object from the list's context, not the card's. For "BlockCommand" this gives
-        // "$parent[ItemsControl].DataContext.BlockCommand".
-        button[!Button.CommandProperty] = new Binding("$parent[ItemsControl].DataContext." + commandName);
+        // The source is the nearest ItemsControl ancestor, so all cards share one command object
+        // from the list's context, not the card's. For "BlockCommand" the path is
+        // "DataContext.BlockCommand" on that ancestor.
+        button[!Button.CommandProperty] = new Binding("DataContext." + commandName)
+        {
+            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) },
+        };
         // The command receives the card's PublicKeyB64, which tells it which request the button
         // belongs to.
         button[!Button.CommandParameterProperty] = new Binding("PublicKeyB64");
