@@ -31,6 +31,7 @@ public sealed class OvrPagerEngine : IOvrPagerApp
     private string _activeLobbyId = "";
     private Contact? _recordingFor;
     private Lobby? _recordingLobby;
+    private Task _afterConnect = Task.CompletedTask;
 
     /// <param name="dataDir">Folder for the identity and every store; the app data folder when null.</param>
     public OvrPagerEngine(string? dataDir = null)
@@ -48,7 +49,7 @@ public sealed class OvrPagerEngine : IOvrPagerApp
         _audio.OutputDevice = _config.OutputDevice;
         _audio.DuckOtherAudio = _consent.DuckOnPage;
         _relay.Received += OnReceived;
-        _relay.ConnectionChanged += up => { if (up) _ = Task.Run(AfterConnectAsync); };
+        _relay.ConnectionChanged += up => { if (up) _afterConnect = Task.Run(AfterConnectAsync); };
         _relay.EntitlementChanged += (active, reason) => EntitlementChanged?.Invoke(active, reason ?? "");
     }
 
@@ -77,10 +78,12 @@ public sealed class OvrPagerEngine : IOvrPagerApp
     public event Action? ContactsChanged;
     public event Action? PendingRequestsChanged;
 
-    public Task StartAsync(CancellationToken ct = default)
+    /// <summary>Connects; when the relay is reachable, returns once it has let me in.</summary>
+    public async Task StartAsync(CancellationToken ct = default)
     {
         _relay.DisplayName = DisplayName;
-        return _relay.ConnectAsync(_config.RelayUrl, Identity, ct);
+        await _relay.ConnectAsync(_config.RelayUrl, Identity, ct);
+        await _afterConnect;
     }
 
     /// <summary>

@@ -160,10 +160,14 @@ public class DesktopTests
     {
         var owner = NewEngine("Ann");
         var ben = NewEngine("Ben");
-        var host = new EngineHost(owner);
+        // A link on the owner's own command line is added once the engine is in.
+        var host = new EngineHost(owner, ben.MyContactLink);
         await host.StartAsync();
-        Assert.Equal(EngineHost.LinkResult.Added, host.AddOrForwardLink(ben.MyContactLink));
         Assert.Single(owner.Contacts);
+        await ben.StartAsync();
+        Assert.True(await Until(() => ben.PendingRequests.Any(p => p.Name == "Ann")));
+        var cy = NewEngine("Cy");
+        Assert.Equal(EngineHost.LinkResult.Added, host.AddOrForwardLink(cy.MyContactLink));
         Assert.Equal(EngineHost.LinkResult.Invalid, host.AddOrForwardLink("https://example.invalid/"));
 
         var companion = new EngineHost(null);
