@@ -31,7 +31,7 @@ public sealed class OvrPagerEngine : IOvrPagerApp
     private string _activeLobbyId = "";
     private Contact? _recordingFor;
     private Lobby? _recordingLobby;
-    private Task _afterConnect = Task.CompletedTask;
+    private readonly TaskCompletionSource _admitted = new(TaskCreationOptions.RunContinuationsAsynchronously);
 
     /// <param name="dataDir">Folder for the identity and every store; the app data folder when null.</param>
     public OvrPagerEngine(string? dataDir = null)
@@ -49,7 +49,7 @@ public sealed class OvrPagerEngine : IOvrPagerApp
         _audio.OutputDevice = _config.OutputDevice;
         _audio.DuckOtherAudio = _consent.DuckOnPage;
         _relay.Received += OnReceived;
-        _relay.ConnectionChanged += up => { if (up) _afterConnect = Task.Run(AfterConnectAsync); };
+        _relay.ConnectionChanged += up => { if (up) _ = Task.Run(AfterConnectAsync); };
         _relay.EntitlementChanged += (active, reason) => EntitlementChanged?.Invoke(active, reason ?? "");
     }
 
@@ -78,27 +78,29 @@ public sealed class OvrPagerEngine : IOvrPagerApp
     public event Action? ContactsChanged;
     public event Action? PendingRequestsChanged;
 
-    /// <summary>Connects; when the relay is reachable, returns once it has let me in.</summary>
+    /// <summary>Connects; returns once the relay has first let me in, however long it is unreachable.</summary>
     public async Task StartAsync(CancellationToken ct = default)
     {
         _relay.DisplayName = DisplayName;
         await _relay.ConnectAsync(_config.RelayUrl, Identity, ct);
-        await _afterConnect;
+        await _admitted.Task.WaitAsync(ct);
     }
 
     /// <summary>
     /// The relay serves nothing before auth, which follows its challenge, so my card number is
-    /// asked for until it answers; then my presence goes out.
+    /// asked for until it answers, each try waiting twice as long as the last, up to a request's
+    /// own timeout; then my presence goes out.
     /// </summary>
     private async Task AfterConnectAsync()
     {
-        for (int i = 0; i < 40 && _relay.IsConnected; i++)
+        for (int i = 0, waitMs = 250; i < 40 && _relay.IsConnected; i++, waitMs = Math.Min(waitMs * 2, 10_000))
         {
-            using var wait = new CancellationTokenSource(250);
+            using var wait = new CancellationTokenSource(waitMs);
             var reply = await TryRequestAsync(new Envelope { Type = MsgType.HandleInfo }, wait.Token);
             if (reply?.Handle is { } handle) { SetHandle(handle); break; }
         }
         await SendPresenceAsync();
+        if (_handle != "") _admitted.TrySetResult();
     }
 
     // ---------------------------------------------------------------- contacts
@@ -281,7 +283,8 @@ public sealed class OvrPagerEngine : IOvrPagerApp
         LobbyRecordStateChanged?.Invoke(lobby, RecordState.Sending);
         _ = Task.Run(async () =>
         {
-            // With nobody else in the channel there is no one to page.
+            // With nobody else in the channel as it stands now there is no one to page.
+            lock (_sync) lobby = _lobbies.GetValueOrDefault(lobby.Id, lobby);
             bool sent = lobby.Members.Any(m => !m.IsSelf) && IsAck(await TryRequestAsync(NewMessage(PayloadKind.Voice, clip, lobby: lobby.Id)));
             _audio.PlayCue(sent ? CueType.Sent : CueType.Cancelled);
             LobbyRecordStateChanged?.Invoke(lobby, sent ? RecordState.Sent : RecordState.Failed);
@@ -383,12 +386,13 @@ public sealed class OvrPagerEngine : IOvrPagerApp
     private void OnPresence(Envelope env)
     {
         if (env.From is null || _contacts.FindByPublicKey(env.From) is not { } contact) return;
+        bool wasOnline = contact.Online;
         contact.Online = env.Online ?? false;
         string name = DisplayNames.Sanitize(env.DisplayName);
         bool changed = name.Length > 0 && name != contact.Name && _contacts.Rename(contact.PublicKeyB64, name);
         var avatar = env.Avatar is null ? null : AvatarImage.Normalize(env.Avatar, AvatarImage.MaxInboundBytes);
         changed |= _contacts.SetAvatar(contact.PublicKeyB64, avatar);
-        PresenceChanged?.Invoke(contact);
+        if (contact.Online != wasOnline) PresenceChanged?.Invoke(contact);
         if (changed) ContactsChanged?.Invoke();
     }
 
@@ -425,7 +429,12 @@ public sealed class OvrPagerEngine : IOvrPagerApp
         if (_consent.SetDoNotDisturb(enabled)) _ = SendPresenceAsync();
     }
 
-    public Task RedeemCodeAsync(string code) => _relay.RedeemAsync(code);
+    /// <summary>Sends the code; with the relay down the refusal comes through EntitlementChanged.</summary>
+    public async Task RedeemCodeAsync(string code)
+    {
+        try { await _relay.RedeemAsync(code); }
+        catch { EntitlementChanged?.Invoke(false, "relay-unreachable"); }
+    }
 
     // ---------------------------------------------------------------- channels
 

@@ -158,11 +158,19 @@ public class DesktopTests
     [AvaloniaFact]
     public async Task EngineHost_OwnerAdds_CompanionForwards_BadLinkIsInvalid()
     {
-        var owner = NewEngine("Ann");
-        var ben = NewEngine("Ben");
+        // Started before its relay: "Connecting…" until the relay comes up and lets it in.
+        int port = FreePort();
+        var owner = NewEngine("Ann", RelayUrlAt(port));
+        var ben = NewEngine("Ben", RelayUrlAt(port));
         // A link on the owner's own command line is added once the engine is in.
         var host = new EngineHost(owner, ben.MyContactLink);
-        await host.StartAsync();
+        var vm = new MainViewModel(host);
+        var start = vm.InitializeAsync();
+        await Task.Delay(1500);
+        Assert.Equal("Connecting…", vm.ConnectionPill);
+        StartRelay(port);
+        await start.WaitAsync(TimeSpan.FromSeconds(30));
+        Assert.Equal("Online", vm.ConnectionPill);
         Assert.Single(owner.Contacts);
         await ben.StartAsync();
         Assert.True(await Until(() => ben.PendingRequests.Any(p => p.Name == "Ann")));

@@ -185,6 +185,14 @@ public class EngineTests
             a.BeginLobbyRecording();
             a.EndLobbyRecordingAndSend();
             Assert.True(await Until(() => states.Contains(RecordState.Failed)));
+
+            // Someone who joins while I hold the tile is paged.
+            states.Clear();
+            a.BeginLobbyRecording();
+            await b.JoinLobbyAsync(lobby.Code);
+            Assert.True(await Until(() => a.Lobbies.Single().Members.Count == 2));
+            a.EndLobbyRecordingAndSend();
+            Assert.True(await Until(() => states.Contains(RecordState.Sent)));
         }
         finally { Environment.SetEnvironmentVariable("OVRPAGER_MIC_WAV", null); }
     }
@@ -197,6 +205,13 @@ public class EngineTests
         a.EntitlementChanged += (ok, reason) => answer.TrySetResult((ok, reason));
         await a.RedeemCodeAsync("FREE-STUFF");
         Assert.Equal((false, "invalid-code"), await answer.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+
+        // With no relay the code is refused, not thrown.
+        var offline = NewEngine("Ben");
+        var refused = new TaskCompletionSource<(bool, string)>();
+        offline.EntitlementChanged += (ok, reason) => refused.TrySetResult((ok, reason));
+        await offline.RedeemCodeAsync("FREE-STUFF");
+        Assert.False((await refused.Task.WaitAsync(TimeSpan.FromSeconds(10))).Item1);
     }
 
     [Fact]

@@ -13,18 +13,28 @@ namespace OvrPager.Tests;
 /// <summary>Shared test helpers: temp folders, polling, a relay stand-in run inside the test process.</summary>
 public static class TestKit
 {
-    private static readonly Lazy<string> Relay = new(() =>
+    private static readonly Lazy<string> Relay = new(() => StartRelay(FreePort()));
+
+    public static string RelayUrl => Relay.Value;
+
+    public static int FreePort()
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
         int port = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
+        return port;
+    }
+
+    /// <summary>Starts a relay stand-in on <paramref name="port"/> and returns its URL.</summary>
+    public static string StartRelay(int port)
+    {
         WebApplication app = RelayServer.Build(port);
         app.StartAsync().GetAwaiter().GetResult();
-        return $"ws://localhost:{port}/ws";
-    });
+        return RelayUrlAt(port);
+    }
 
-    public static string RelayUrl => Relay.Value;
+    public static string RelayUrlAt(int port) => $"ws://localhost:{port}/ws";
 
     public static string TempDir()
     {
@@ -52,11 +62,11 @@ public static class TestKit
         return engine;
     }
 
-    /// <summary>An engine set up for the test relay but not started.</summary>
-    public static OvrPagerEngine NewEngine(string name)
+    /// <summary>An engine set up for the test relay (or <paramref name="relayUrl"/>) but not started.</summary>
+    public static OvrPagerEngine NewEngine(string name, string? relayUrl = null)
     {
         string dir = TempDir();
-        File.WriteAllText(Path.Combine(dir, "config.json"), $$"""{"relayUrl":"{{RelayUrl}}","displayName":"{{name}}"}""");
+        File.WriteAllText(Path.Combine(dir, "config.json"), $$"""{"relayUrl":"{{relayUrl ?? RelayUrl}}","displayName":"{{name}}"}""");
         return new OvrPagerEngine(dir);
     }
 
