@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 
 namespace OvrPager.Core;
 
-/// <summary>One relay frame (see PROTOCOL.md). Null fields are left out of the JSON.</summary>
+/// <summary>One relay frame. Null fields are left out of the JSON.</summary>
 public sealed class Envelope
 {
     private static readonly JsonSerializerOptions Opts = new() { DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull };

@@ -1,5 +1,5 @@
 // Relay stand-in: a small in-memory replacement for the relay server, which is not in this
-// repository. It speaks ../shared/PROTOCOL.md over WebSockets on loopback only (default
+// repository. It speaks the relay's JSON frames over WebSockets on loopback only (default
 // ws://localhost:8080/ws; "/" works too; `--port N` picks another port). State lives in memory
 // while it runs. It is also a billing stand-in: every pass code is answered `entitled: false`.
 using OvrPager.Relay;

@@ -104,6 +104,7 @@ public class DesktopTests
             await ben.JoinLobbyAsync(vm.ActiveLobbyLink);
             Assert.True(await Until(() => vm.ActiveMembers.Count == 2));
             Assert.Equal("Hold to talk to everyone in #Ops.", vm.ChannelTalkPrompt);
+            Assert.Single(window.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == vm.ChannelTalkPrompt);
 
             vm.BeginChannelTalk();
             Assert.True(await Until(() => vm.IsChannelRecording));

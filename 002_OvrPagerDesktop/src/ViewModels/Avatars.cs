@@ -1,5 +1,4 @@
 using Avalonia.Media;
-using Avalonia.Media.Imaging;
 
 namespace OvrPager.Desktop.ViewModels;
 
@@ -24,12 +23,5 @@ public static class Avatars
         int sum = 0;
         foreach (byte b in publicKey ?? Array.Empty<byte>()) sum = sum * 31 + b;
         return Palette[(sum & int.MaxValue) % Palette.Length];
-    }
-
-    public static Bitmap? ToBitmap(byte[]? bytes)
-    {
-        if (bytes is not { Length: > 0 }) return null;
-        try { return new Bitmap(new MemoryStream(bytes)); }
-        catch { return null; }
     }
 }

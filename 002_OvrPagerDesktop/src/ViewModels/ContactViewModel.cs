@@ -35,7 +35,7 @@ public partial class ContactViewModel : ObservableObject
     {
         Name = Model.Name;
         Online = Model.Online;
-        Avatar = Avatars.ToBitmap(Model.Avatar);
+        Avatar = MainViewModel.ToBitmap(Model.Avatar);
         OnPropertyChanged(nameof(Initials));
     }
 }

@@ -699,7 +699,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
 
     /// <summary>Decodes avatar bytes into an Avalonia bitmap for the UI — null when
     /// there's no photo (so the view falls back to initials).</summary>
-    private static Bitmap? ToBitmap(byte[]? bytes)
+    internal static Bitmap? ToBitmap(byte[]? bytes)
     {
         if (bytes == null || bytes.Length == 0) return null;
         // Bytes that can't be decoded yield null instead of throwing, so the view falls back to
