@@ -1,5 +1,6 @@
 using OvrPager.Core;
 using OvrPager.Engine;
+using OvrPager.Engine.Net;
 using static OvrPager.Tests.TestKit;
 
 namespace OvrPager.Tests;
@@ -145,6 +146,16 @@ public class EngineTests
         b.SetDoNotDisturb(true);
         Assert.True(await Until(() => !Ben().Online));
         Assert.False(b.SetAvatar([1, 2, 3]));
+
+        // A relay client moved to another relay leaves the first: its watchers see it go offline.
+        var cy = Identity.LoadOrCreate(Path.Combine(TempDir(), "identity.key"));
+        using var relay = new RelayClient();
+        await relay.ConnectAsync(RelayUrl, cy);
+        a.AddContactFromLink($"ovrpager://contact?k={Uri.EscapeDataString(cy.PublicKeyB64)}&n=Cy");
+        Contact Cy() => a.Contacts.Single(c => c.Name == "Cy");
+        Assert.True(await Until(() => Cy().Online));
+        await relay.ConnectAsync(StartRelay(FreePort()), cy);
+        Assert.True(await Until(() => !Cy().Online));
     }
 
     [Fact]

@@ -190,8 +190,21 @@ internal sealed class AudioEngine : IAudioEngine, IDisposable
         // Unlike PlayCue, this does not recheck _disposed under the lock.
         lock (_sync) _activePlaybacks.Add(output);
 
-        output.Init(provider);
-        output.Play();
+        try
+        {
+            output.Init(provider);
+            output.Play();
+        }
+        catch
+        {
+            // A device that fails to open or start never raises PlaybackStopped, so the same
+            // cleanup runs here.
+            lock (_sync) _activePlaybacks.Remove(output);
+            if (ducked) _ducker.Unduck();
+            try { provider.Dispose(); } catch { }
+            try { output.Dispose(); } catch { }
+            throw;
+        }
     }
 
     public void PlayCue(CueType cue)
@@ -221,8 +234,19 @@ internal sealed class AudioEngine : IAudioEngine, IDisposable
                 _activePlaybacks.Add(output);
             }
 
-            output.Init(provider);
-            output.Play();
+            try
+            {
+                output.Init(provider);
+                output.Play();
+            }
+            catch
+            {
+                // As in Play: a device that fails to open or start is released here.
+                lock (_sync) _activePlaybacks.Remove(output);
+                try { provider.Dispose(); } catch { }
+                try { output.Dispose(); } catch { }
+                throw;
+            }
         }
         catch { /* earcons are cosmetic — never break a call over one */ }
     }

@@ -64,8 +64,8 @@ public static class BackupService
             // 3) Carry the display name across so the restored profile reads the same to friends.
             if (!string.IsNullOrWhiteSpace(bundle.DisplayName))
             {
-                // This loads and saves config.json, so a relay override that is active at restore
-                // time is written into the file.
+                // This loads and saves config.json; a relay override active at restore time is not
+                // written into the file.
                 var cfg = AppConfig.LoadOrCreate();
                 cfg.DisplayName = bundle.DisplayName;
                 cfg.Save();

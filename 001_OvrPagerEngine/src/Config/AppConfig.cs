@@ -30,6 +30,9 @@ public sealed class AppConfig
     [JsonPropertyName("outputDevice")]
     public string? OutputDevice { get; set; }
 
+    /// <summary>The file's relay URL while an override replaces it; Save writes this one.</summary>
+    private string? _fileRelayUrl;
+
     public static string DefaultPath
     {
         get
@@ -59,8 +62,7 @@ public sealed class AppConfig
                     // keeps them until the next Save.
                     if (string.IsNullOrWhiteSpace(cfg.RelayUrl)) cfg.RelayUrl = "ws://localhost:8080/ws";
                     if (string.IsNullOrWhiteSpace(cfg.DisplayName)) cfg.DisplayName = Environment.UserName;
-                    // The override is applied after loading and is never written back. Saving a
-                    // config returned by this method can still persist the overridden URL.
+                    // The override is applied after loading and is never written back.
                     ApplyRelayOverride(cfg);
                     return cfg;
                 }
@@ -85,7 +87,7 @@ public sealed class AppConfig
         string? env = Environment.GetEnvironmentVariable("OVRPAGER_RELAY");
         // The environment variable takes precedence over the relay.url file, and the file is not
         // read at all when the variable is set.
-        if (!string.IsNullOrWhiteSpace(env)) { cfg.RelayUrl = env.Trim(); return; }
+        if (!string.IsNullOrWhiteSpace(env)) { cfg._fileRelayUrl = cfg.RelayUrl; cfg.RelayUrl = env.Trim(); return; }
         try
         {
             string path = Path.Combine(AppContext.BaseDirectory, "relay.url");
@@ -93,7 +95,7 @@ public sealed class AppConfig
             {
                 string url = File.ReadAllText(path).Trim();
                 // An empty or whitespace-only override file leaves the configured relay as it is.
-                if (!string.IsNullOrWhiteSpace(url)) cfg.RelayUrl = url;
+                if (!string.IsNullOrWhiteSpace(url)) { cfg._fileRelayUrl = cfg.RelayUrl; cfg.RelayUrl = url; }
             }
         }
         catch { /* never let an override file break startup */ }
@@ -102,6 +104,8 @@ public sealed class AppConfig
     public void Save(string? path = null)
     {
         path ??= DefaultPath;
-        File.WriteAllText(path, JsonSerializer.Serialize(this, Opts));
+        var onDisk = (AppConfig)MemberwiseClone();
+        if (_fileRelayUrl is not null) onDisk.RelayUrl = _fileRelayUrl;
+        File.WriteAllText(path, JsonSerializer.Serialize(onDisk, Opts));
     }
 }

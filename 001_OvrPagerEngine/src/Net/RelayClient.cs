@@ -55,8 +55,9 @@ internal sealed class RelayClient : IRelayClient
     public event Action<bool, string?>? EntitlementChanged;
 
     /// <summary>
-    /// A second call with the same URL while the loop runs is a no-op. A different URL starts a new
-    /// loop without stopping the old one's token source.
+    /// A second call with the same URL while the loop runs is a no-op. A different URL stops the
+    /// running loop first, so one loop alone reads the socket. A URL the transport policy refuses
+    /// throws here.
     /// </summary>
     public async Task ConnectAsync(string relayUrl, Identity me, CancellationToken ct = default)
     {
@@ -67,6 +68,10 @@ internal sealed class RelayClient : IRelayClient
             && string.Equals(_relayUrl, relayUrl, StringComparison.Ordinal))
             return;
 
+        RelayUrlPolicy.Validate(relayUrl);
+        _runCts?.Cancel();
+        if (_receiveLoop is not null) await _receiveLoop.ConfigureAwait(false);
+        _runCts?.Dispose();
         _relayUrl = relayUrl;
         _me = me;
         // Linked to the caller's token so that cancelling it stops the receive loop as well as
@@ -102,8 +107,11 @@ internal sealed class RelayClient : IRelayClient
         // This runs before any socket is opened, on the first connect and on every reconnect.
         RelayUrlPolicy.Validate(_relayUrl!);
         var ws = new ClientWebSocket();
-        await ws.ConnectAsync(new Uri(_relayUrl!), ct).ConfigureAwait(false);
-        // Published only after ConnectAsync succeeds, so SendAsync never sees a half-open socket.
+        try { await ws.ConnectAsync(new Uri(_relayUrl!), ct).ConfigureAwait(false); }
+        catch { ws.Dispose(); throw; }
+        // Published only after ConnectAsync succeeds, so SendAsync never sees a half-open socket;
+        // the socket it replaces is released.
+        _ws?.Dispose();
         _ws = ws;
         SetConnected(true);
         // Register goes out right after connect; the relay's challenge arrives later through the
@@ -277,6 +285,8 @@ internal sealed class RelayClient : IRelayClient
         var ws = _ws ?? throw new InvalidOperationException("No socket.");
         // A frame can span several 16 KB reads; the chunks are gathered until EndOfMessage.
         var buffer = new byte[16 * 1024];
+        var chars = new char[Encoding.UTF8.GetMaxCharCount(buffer.Length)];
+        var decoder = Encoding.UTF8.GetDecoder();
         var sb = new StringBuilder();
 
         while (!ct.IsCancellationRequested && ws.State == WebSocketState.Open)
@@ -291,9 +301,9 @@ internal sealed class RelayClient : IRelayClient
                     try { await ws.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "bye", CancellationToken.None).ConfigureAwait(false); } catch { }
                     return;
                 }
-                // Each chunk is decoded on its own, so a multi-byte UTF-8 character split across
-                // two reads decodes wrongly.
-                sb.Append(Encoding.UTF8.GetString(buffer, 0, result.Count));
+                // The decoder carries a multi-byte UTF-8 character split across two reads over to
+                // the next one.
+                sb.Append(chars, 0, decoder.GetChars(buffer, 0, result.Count, chars, 0, result.EndOfMessage));
             } while (!result.EndOfMessage);
 
             var json = sb.ToString();
