@@ -405,9 +405,8 @@ public partial class MainViewModel : ObservableObject, IDisposable
     /// (overriding the dropdown selection).</summary>
     public void BeginTalkTo(ContactViewModel tile)
     {
-        // Refuses while a one-to-one page is already recording. A companion never starts recording
-        // here.
-        if (!IsOwner || App == null || IsRecording) return;
+        // Refuses while either kind of page is recording. A companion never starts recording here.
+        if (!IsOwner || App == null || IsRecording || IsChannelRecording) return;
         // Setting the selection first also refreshes the tile highlights and the prompt through
         // OnSelectedContactChanged.
         SelectedContact = tile;     // keep the composer's target in sync
@@ -435,7 +434,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
     /// </summary>
     public void BeginTalk()
     {
-        if (!CanTalk || IsRecording) return;
+        if (!CanTalk || IsRecording || IsChannelRecording) return;
         App!.BeginRecording(SelectedContact!.Model);
     }
 
