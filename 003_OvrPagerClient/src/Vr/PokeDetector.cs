@@ -70,8 +70,10 @@ namespace OvrPager.Client.Vr
                     _channelHolding = true;
                 }
             }
-            else if (!channelHit)
+            else
             {
+                // Lifting off the button, even while still over it, disarms it, so every press
+                // waits out the dwell again.
                 _channelArmed = false;
             }
 
