@@ -43,12 +43,13 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
-        // The request cards (MainWindow.2) and the channel tiles (MainWindow.4) are built in code.
+        // The request cards (MainWindow.RequestCards.cs) and the channel tiles
+        // (MainWindow.ChannelTiles.cs) are built in code.
         RequestsList.ItemsPanel = new FuncTemplate<Panel?>(BuildRequestGridPanel);
         RequestsList.ItemTemplate = new FuncDataTemplate<PendingRequestViewModel>((_, _) => BuildRequestCard());
         var root = new RootProvider(this);
-        ChannelsList.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)XamlClosure_2.Build_4(root));
-        ChannelsList.ItemTemplate = new FuncDataTemplate<LobbyViewModel>((_, _) => (Control)XamlClosure_2.Build_5(root));
+        ChannelsList.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)ChannelTemplates.BuildChannelGridPanel(root));
+        ChannelsList.ItemTemplate = new FuncDataTemplate<LobbyViewModel>((_, _) => (Control)ChannelTemplates.BuildChannelTile(root));
         // Tunnel routing lets the window see keys before the focused control does, and marking
         // space handled keeps it from going on to that control.
         AddHandler(KeyDownEvent, OnKeyDown, RoutingStrategies.Tunnel);
@@ -221,7 +222,7 @@ public partial class MainWindow : Window
 
     private bool IsTextInputFocused() => FocusManager?.GetFocusedElement() is TextBox;
 
-    /// <summary>Hands this window to MainWindow.4's builders as their root object.</summary>
+    /// <summary>Hands this window to the channel tile builders as their root object.</summary>
     private sealed class RootProvider(MainWindow window) : IServiceProvider, IRootObjectProvider
     {
         public object RootObject => window;

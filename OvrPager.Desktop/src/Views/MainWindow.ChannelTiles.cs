@@ -1,9 +1,10 @@
 /*
- * Builds in code the items panel and the per-channel item template for a channel list. Build_4
- * returns a two-column UniformGrid, and Build_5 returns one tile column per channel. Build_5's
- * bindings resolve against each item's data context. Build_5 reaches the owning MainWindow through
- * the root object provider, and uses that window both for theme resource lookups and for the
- * pointer handlers it wires to each tile. Resources are read once, when the item is built.
+ * Builds in code the items panel and the per-channel item template for a channel list.
+ * BuildChannelGridPanel returns a two-column UniformGrid, and BuildChannelTile returns one tile
+ * column per channel. BuildChannelTile's bindings resolve against each item's data context.
+ * BuildChannelTile reaches the owning MainWindow through the root object provider, and uses that
+ * window both for theme resource lookups and for the pointer handlers it wires to each tile.
+ * Resources are read once, when the item is built.
  */
 using System;
 using Avalonia;
@@ -19,9 +20,9 @@ namespace OvrPager.Desktop.Views;
 
 public partial class MainWindow : Window
 {
-	private sealed partial class XamlClosure_2
+	private sealed partial class ChannelTemplates
 	{
-		public static object Build_4(IServiceProvider serviceProvider)
+		public static object BuildChannelGridPanel(IServiceProvider serviceProvider)
 		{
 			UniformGrid uniformGrid = new UniformGrid();
 			// Template priority lets a style or a local value on the grid override the two-column
@@ -30,7 +31,7 @@ public partial class MainWindow : Window
 			return uniformGrid;
 		}
 
-		public static object Build_5(IServiceProvider serviceProvider)
+		public static object BuildChannelTile(IServiceProvider serviceProvider)
 		{
 			// The cast throws unless the root object is a MainWindow.
 			MainWindow root = (MainWindow)((IRootObjectProvider)serviceProvider.GetService(typeof(IRootObjectProvider))!).RootObject;
