@@ -41,7 +41,7 @@ public static class Updater {
         var manifest = UpdateVerifier.VerifyManifest(manifestBytes, manifestSig, TrustedUpdateKeys.Keys);
         if (manifest is null) { Console.WriteLine("  Update REJECTED: the manifest signature did not verify. Ignoring it."); return false; }
 
-        var outcome = UpdateGate.Evaluate(manifest, CurrentVersion, DateTimeOffset.UtcNow, 60);
+        var outcome = UpdateGate.Evaluate(manifest, CurrentVersion, DateTimeOffset.UtcNow, UpdateGate.DefaultMaxAgeDays);
         // Only the outcomes listed here stop the check; any other outcome falls through to the
         // install path.
         switch (outcome) {

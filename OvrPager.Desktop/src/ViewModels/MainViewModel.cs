@@ -14,6 +14,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using OvrPager.Core;
 using OvrPager.Desktop.Services;
+using OvrPager.Engine.Media;
 using System;
 using System.Collections.ObjectModel;
 using System.Linq;
@@ -667,9 +668,9 @@ public partial class MainViewModel : ObservableObject, IDisposable
         try { bytes = await System.IO.File.ReadAllBytesAsync(path); }
         catch { ProfileFeedback = "Couldn't read that image."; return; }
 
-        // 16 * 1024 * 1024 = 16,777,216 bytes. Larger files are refused before the engine sees
-        // them, and SetAvatar can still reject smaller ones.
-        if (bytes.Length > 16 * 1024 * 1024)
+        // MaxPickBytes is 16 MiB. Larger files are refused before the engine sees them, and
+        // SetAvatar can still reject smaller ones.
+        if (bytes.Length > AvatarImage.MaxPickBytes)
         {
             ProfileFeedback = "That image is too large — pick one under 16 MB.";
             return;

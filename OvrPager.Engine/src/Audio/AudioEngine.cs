@@ -15,9 +15,9 @@ namespace OvrPager.Engine.Audio;
 /// </summary>
 internal sealed class AudioEngine : IAudioEngine, IDisposable
 {
-    private static readonly WaveFormat Format = new(OpusCodec.SampleRate, 16, OpusCodec.Channels);
+    private static readonly WaveFormat Format = new(OpusCodec.SampleRate, Bits, OpusCodec.Channels);
     /// <summary>Upper bound on the raw-PCM capture buffer (~90 s of 16-bit mono at <see cref="OpusCodec.SampleRate"/>).</summary>
-    private static readonly int MaxRecordBytes = 90 * OpusCodec.SampleRate * 2;
+    private static readonly int MaxRecordBytes = MaxRecordSeconds * OpusCodec.SampleRate * 2;
 
     public const int SampleRate = OpusCodec.SampleRate; // 48000
     public const int Bits = 16;

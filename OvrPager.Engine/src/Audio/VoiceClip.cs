@@ -45,9 +45,9 @@ public static class VoiceClip
         offset += Magic.Length;
         // The rate and channel count are always written as 48000 and 1, whatever the packets hold.
         // The reader returns whatever was stored.
-        BinaryPrimitives.WriteInt32LittleEndian(span[offset..], 48000);
+        BinaryPrimitives.WriteInt32LittleEndian(span[offset..], OpusCodec.SampleRate);
         offset += 4;
-        span[offset++] = 1;
+        span[offset++] = OpusCodec.Channels;
         BinaryPrimitives.WriteInt32LittleEndian(span[offset..], packets.Count);
         offset += 4;
         foreach (var p in packets)

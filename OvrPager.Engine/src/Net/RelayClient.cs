@@ -137,7 +137,7 @@ internal sealed class RelayClient : IRelayClient
             Type = "register",
             From = _me!.PublicKeyB64,
             Ts = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
-            Pv = 4,
+            Pv = Protocol.Version,
             Caps = new[] { "auth", "durable-queue", "entitlement", "handles" },
             DisplayName = DisplayName,
         };
