@@ -17,14 +17,13 @@ public static class UpdateVerifier
         // Returns true if any listed key verifies. Null or wrong-length keys and import failures
         // are skipped, and an empty list returns false.
         if (signature is null || signature.Length == 0) return false;
-        byte[] sigBytes = data.ToArray();
         foreach (var pub in trustedPublicKeys)
         {
             if (pub is null || pub.Length != 32) continue;
             try
             {
                 var pk = PublicKey.Import(Ed25519, pub, KeyBlobFormat.RawPublicKey);
-                if (Ed25519.Verify(pk, sigBytes, signature)) return true;
+                if (Ed25519.Verify(pk, data, signature)) return true;
             }
             catch { /* try next key */ }
         }

@@ -14,6 +14,8 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using OvrPager.Core;
 using OvrPager.Desktop.Services;
+using OvrPager.Engine;
+using OvrPager.Engine.Backup;
 using OvrPager.Engine.Media;
 using System;
 using System.Collections.ObjectModel;
@@ -274,9 +276,9 @@ public partial class MainViewModel : ObservableObject, IDisposable
     /// The view supplies these delegates for file picking and the clipboard. Commands that need one
     /// do nothing while it is unset, and a null or empty picked path is treated as cancelled.
     /// </summary>
-    public System.Func<System.Threading.Tasks.Task<string?>>? PickAvatarFile { get; set; }
-    public System.Func<System.Threading.Tasks.Task<string?>>? PickBackupFile { get; set; }
-    public System.Func<string, System.Threading.Tasks.Task>? CopyToClipboard { get; set; }
+    public Func<Task<string?>>? PickAvatarFile { get; set; }
+    public Func<Task<string?>>? PickBackupFile { get; set; }
+    public Func<string, Task>? CopyToClipboard { get; set; }
 
     public MainViewModel(EngineHost host)
     {
@@ -312,7 +314,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
     /// selection for nothing. A missing picker makes the whole command a no-op.
     /// </summary>
     [RelayCommand]
-    private async System.Threading.Tasks.Task RestoreBackup()
+    private async Task RestoreBackup()
     {
         if (PickBackupFile == null) return;
 
@@ -333,8 +335,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         {
             // This is a static engine call on the chosen file, not a call through App. It needs no
             // engine instance from this view model.
-            OvrPager.Engine.Backup.RestoreSummary summary =
-                OvrPager.Engine.OvrPagerEngine.RestoreFromBackup(path, RestorePassphrase);
+            RestoreSummary summary = OvrPagerEngine.RestoreFromBackup(path, RestorePassphrase);
             // The passphrase is cleared only on success, so a failed attempt can be retried
             // without retyping it.
             RestorePassphrase = "";
@@ -355,7 +356,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
     /// rebuild. The lists are filled before StartAsync, so they are populated while the connection
     /// starts.
     /// </summary>
-    public async System.Threading.Tasks.Task InitializeAsync()
+    public async Task InitializeAsync()
     {
         if (App == null) return;
 
@@ -475,7 +476,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
     }
 
     [RelayCommand]
-    private async System.Threading.Tasks.Task CopyMyLink()
+    private async Task CopyMyLink()
     {
         // Does nothing without a clipboard delegate or before the link has loaded.
         if (CopyToClipboard == null || string.IsNullOrEmpty(MyContactLink)) return;
@@ -486,7 +487,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
     // ---------- Passphrase redemption ----------
 
     [RelayCommand]
-    private async System.Threading.Tasks.Task Redeem()
+    private async Task Redeem()
     {
         // Whitespace-only input is rejected before any engine call. The final outcome arrives
         // later through OnEntitlementChanged, which replaces the "Submitting…" text.
@@ -531,7 +532,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
     // ---------- Add by code ----------
 
     [RelayCommand]
-    private async System.Threading.Tasks.Task ResetHandle()
+    private async Task ResetHandle()
     {
         // A null result is shown as an offline failure. This method never sets MyHandle itself;
         // only OnHandleChanged updates it after startup.
@@ -544,7 +545,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
     }
 
     [RelayCommand]
-    private async System.Threading.Tasks.Task AddByCode()
+    private async Task AddByCode()
     {
         string code = AddCodeInput?.Trim() ?? "";
         if (string.IsNullOrWhiteSpace(code))
@@ -573,7 +574,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
     }
 
     [RelayCommand]
-    private async System.Threading.Tasks.Task NewOneTimeCode()
+    private async Task NewOneTimeCode()
     {
         if (App == null)
         {
@@ -596,7 +597,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
     }
 
     [RelayCommand]
-    private async System.Threading.Tasks.Task CopyMyHandle()
+    private async Task CopyMyHandle()
     {
         // Does nothing without a clipboard delegate or an empty handle.
         if (CopyToClipboard == null || string.IsNullOrEmpty(MyHandle)) return;
@@ -654,7 +655,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
     }
 
     [RelayCommand]
-    private async System.Threading.Tasks.Task SetPhoto()
+    private async Task SetPhoto()
     {
         if (App == null) { ProfileFeedback = "Not connected yet — try again in a moment."; return; }
         if (PickAvatarFile == null) return;
@@ -665,7 +666,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
 
         byte[] bytes;
         // Read failures become a message instead of an exception leaving the command.
-        try { bytes = await System.IO.File.ReadAllBytesAsync(path); }
+        try { bytes = await File.ReadAllBytesAsync(path); }
         catch { ProfileFeedback = "Couldn't read that image."; return; }
 
         // MaxPickBytes is 16 MiB. Larger files are refused before the engine sees them, and
@@ -704,14 +705,14 @@ public partial class MainViewModel : ObservableObject, IDisposable
         if (bytes == null || bytes.Length == 0) return null;
         // Bytes that can't be decoded yield null instead of throwing, so the view falls back to
         // initials for them too.
-        try { return new Bitmap(new System.IO.MemoryStream(bytes)); }
+        try { return new Bitmap(new MemoryStream(bytes)); }
         catch { return null; }
     }
 
     // ---------- Channels (hang-out lobbies) ----------
 
     [RelayCommand]
-    private async System.Threading.Tasks.Task CreateLobby()
+    private async Task CreateLobby()
     {
         // Without an engine the command does nothing, not even feedback. This method never touches
         // Lobbies; that list changes only in RebuildLobbies.
@@ -735,7 +736,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
     }
 
     [RelayCommand]
-    private async System.Threading.Tasks.Task JoinLobby()
+    private async Task JoinLobby()
     {
         if (App == null) return;
         string link = JoinLobbyInput?.Trim() ?? "";
@@ -759,7 +760,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
     }
 
     [RelayCommand]
-    private async System.Threading.Tasks.Task LeaveActiveLobby()
+    private async Task LeaveActiveLobby()
     {
         if (App == null || ActiveLobby == null) return;
         // The name is captured before the await, because ActiveLobby can be replaced by a rebuild
@@ -786,7 +787,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
     }
 
     [RelayCommand]
-    private async System.Threading.Tasks.Task CopyLobbyLink()
+    private async Task CopyLobbyLink()
     {
         if (CopyToClipboard == null || string.IsNullOrEmpty(ActiveLobbyLink)) return;
         await CopyToClipboard(ActiveLobbyLink);

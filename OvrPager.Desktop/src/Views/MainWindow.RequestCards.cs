@@ -16,7 +16,7 @@ using Avalonia.Media;
 
 namespace OvrPager.Desktop.Views;
 
-public partial class MainWindow : Avalonia.Controls.Window
+public partial class MainWindow : Window
 {
     private Control BuildRequestCard()
     {

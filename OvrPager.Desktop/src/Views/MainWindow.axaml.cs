@@ -75,14 +75,14 @@ public partial class MainWindow : Window
         };
         vm.PickBackupFile = async () =>
         {
-            var files = await StorageProvider.OpenFilePickerAsync(new Avalonia.Platform.Storage.FilePickerOpenOptions
+            var files = await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
             {
                 Title = "Choose your OVR Pager backup",
                 AllowMultiple = false,
                 FileTypeFilter =
                 [
-                    new Avalonia.Platform.Storage.FilePickerFileType("OVR Pager backup") { Patterns = ["*.ovrpbk"] },
-                    new Avalonia.Platform.Storage.FilePickerFileType("All files") { Patterns = ["*"] },
+                    new FilePickerFileType("OVR Pager backup") { Patterns = ["*.ovrpbk"] },
+                    new FilePickerFileType("All files") { Patterns = ["*"] },
                 ],
             });
             // A cancelled picker returns an empty list, which gives null here; TryGetLocalPath
@@ -91,17 +91,17 @@ public partial class MainWindow : Window
         };
         vm.PickAvatarFile = async () =>
         {
-            var files = await StorageProvider.OpenFilePickerAsync(new Avalonia.Platform.Storage.FilePickerOpenOptions
+            var files = await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
             {
                 Title = "Choose a profile photo",
                 AllowMultiple = false,
                 FileTypeFilter =
                 [
-                    new Avalonia.Platform.Storage.FilePickerFileType("Images")
+                    new FilePickerFileType("Images")
                     {
                         Patterns = ["*.png", "*.jpg", "*.jpeg", "*.webp", "*.bmp", "*.gif"],
                     },
-                    new Avalonia.Platform.Storage.FilePickerFileType("All files") { Patterns = ["*"] },
+                    new FilePickerFileType("All files") { Patterns = ["*"] },
                 ],
             });
             return files.Count > 0 ? files[0].TryGetLocalPath() : null;

@@ -28,7 +28,7 @@ internal sealed class AudioEngine : IAudioEngine, IDisposable
     private readonly AudioDucker _ducker = new();
 
     private readonly object _sync = new();
-    private readonly List<NAudio.Wave.WaveOutEvent> _activePlaybacks = new();
+    private readonly List<WaveOutEvent> _activePlaybacks = new();
 
     private WaveInEvent? _waveIn;
     private MemoryStream? _captureBuffer;

@@ -162,14 +162,14 @@ internal sealed class ContactStore
     {
         lock (_sync)
         {
-            var x = _contacts.FirstOrDefault(c => c.PublicKeyB64 == publicKeyB64);
-            if (x is null) return false;
+            var contact = _contacts.FirstOrDefault(c => c.PublicKeyB64 == publicKeyB64);
+            if (contact is null) return false;
             // Null and null count as unchanged; null against a non-null array counts as a change.
-            if (x.Avatar is null && avatar is null) return false;
+            if (contact.Avatar is null && avatar is null) return false;
             // Compares content, so sending the same avatar bytes again skips the disk write and
             // reports false.
-            if (x.Avatar is not null && avatar is not null && x.Avatar.AsSpan().SequenceEqual(avatar)) return false;
-            x.Avatar = avatar;
+            if (contact.Avatar is not null && avatar is not null && contact.Avatar.AsSpan().SequenceEqual(avatar)) return false;
+            contact.Avatar = avatar;
             Save();
             return true;
         }
@@ -183,9 +183,9 @@ internal sealed class ContactStore
     {
         lock (_sync)
         {
-            var x = _contacts.FirstOrDefault(c => c.PublicKeyB64 == publicKeyB64);
-            if (x is null) return false;
-            x.Name = newName;
+            var contact = _contacts.FirstOrDefault(c => c.PublicKeyB64 == publicKeyB64);
+            if (contact is null) return false;
+            contact.Name = newName;
             Save();
             return true;
         }
