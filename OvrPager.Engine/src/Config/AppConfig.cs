@@ -8,7 +8,7 @@ namespace OvrPager.Engine.Config;
 /// Identity lives in its own file (<see cref="OvrPager.Core.Identity"/>) and is never reachable
 /// from this class — config is the *profile* arguments, identity is your soul, and the two
 /// should never travel together.
-/// Persisted as JSON to the app data folder so it survives udating the exe.
+/// Persisted as JSON to the app data folder so it survives updating the exe.
 /// </summary>
 public sealed class AppConfig
 {

@@ -21,9 +21,9 @@ internal sealed class ConsentStore
     /// <summary>
     /// All three flags default to false when consent.json is missing or corrupt.
     /// </summary>
-    private bool _contactsOnly; // relay-spec "ContactsOnly policy"
-    private bool _duckOnPage;   // OVR-54 page-ducking toggle.
-    private bool _doNotDisturb; // OVR-55 presence/DND — this DEVICE.
+    private bool _contactsOnly; // the ContactsOnly policy
+    private bool _duckOnPage;   // page-ducking toggle.
+    private bool _doNotDisturb; // presence/DND — this DEVICE.
 
     private sealed class SettingsDto
     {
@@ -59,7 +59,7 @@ internal sealed class ConsentStore
         lock (_sync) { if (_contactsOnly == value) return false; _contactsOnly = value; SaveSettings(); return true; }
     }
 
-    // OVR-54: page-ducking is OFF by default (user-declared requirement),
+    // Page-ducking is OFF by default (user-declared requirement),
     // independent of Contacts-only — they never infer each other.
     public bool DuckOnPage { get { lock (_sync) return _duckOnPage; } }
 
@@ -69,7 +69,7 @@ internal sealed class ConsentStore
     }
 
     /// <summary>
-    /// OVR-55: Do Not Disturb / appear-offline — presence cloaking. PER-DEVICE:
+    /// Do Not Disturb / appear-offline — presence cloaking. PER-DEVICE:
     /// each device of my identity decides independently, and this device
     /// delegates presence to the relay claim so my other devices are unaffected.
     /// OFF by default; independent of Contacts-only and Page Ducking.
@@ -96,7 +96,7 @@ internal sealed class ConsentStore
         {
             // Checked under the same lock as Block, so a key blocked concurrently can't slip back
             // into pending.
-            if (_blocked.Contains(b64)) return false; // hard gate (security #7)
+            if (_blocked.Contains(b64)) return false; // hard gate
             var existing = _pending.FirstOrDefault(p => p.PublicKeyB64 == b64);
             if (existing is not null)
             {

@@ -13,7 +13,7 @@ public static class AvatarImage
     /// <summary>Output square dimension — matches what the renderer expects.</summary>
     public const int Size = 128;
 
-    /// <summary>Max bytes an inbound (peer) avatar may carry — security P2-F.</summary>
+    /// <summary>Max bytes an inbound (peer) avatar may carry.</summary>
     public const int MaxInboundBytes = 96 * 1024;
 
     /// <summary>Max bytes accepted from the local photo picker.</summary>

@@ -9,7 +9,7 @@ namespace OvrPager.Engine.Net;
 /// WebSocket client to the Cloudflare relay. Register/auth per
 /// relay/PROTOCOL.md (Ed25519 challenge-response).
 ///
-/// <para><b>Threading (OVR-6).</b> A single instance is shared by the
+/// <para><b>Threading.</b> A single instance is shared by the
 /// discovery UX (request/response: contact/call/redeem) and the voice engine
 /// (receive loop via <see cref="Received"/>). Each path has its own
 /// demultiplexing so neither can consume the other's frames:</para>
@@ -96,7 +96,7 @@ internal sealed class RelayClient : IRelayClient
 
     /// <summary>Open the WebSocket and send the register frame.</summary>
     /// <remarks>
-    /// Transport policy (security H2): the shared decentralized relay MUST be
+    /// Transport policy: the shared decentralized relay MUST be
     /// reached over TLS (<c>wss://</c>). Plaintext <c>ws://</c> is refused
     /// unless it targets a loopback address, so a misconfigured/downgraded URL
     /// can't silently ship registration + later mutation traffic in cleartext.
@@ -122,11 +122,11 @@ internal sealed class RelayClient : IRelayClient
     /// <summary>
     /// Announce our pubkey + protocol capabilities. The relay answers with a
     /// <c>challenge</c> nonce which <see cref="HandleChallengeAsync"/> signs.
-    /// <para>Capabilities (clean-room relay-owned):<c>auth</c> — challenge-response
+    /// <para>Capabilities: <c>auth</c> — challenge-response
     /// is mandatory; <c>durable-queue</c> — rendezvous is a store-and-forward
-    /// mailbox (OVR-1); <c>entitlement</c> — Monetization Device
-    /// Entitlement + owner account re-grant (OVR-38); <c>handles</c> —
-    /// unique human <c>@callsigns</c> resolve to pubkeys (OVR-39).</para>
+    /// mailbox; <c>entitlement</c> — Monetization Device
+    /// Entitlement + owner account re-grant; <c>handles</c> —
+    /// unique human <c>@callsigns</c> resolve to pubkeys.</para>
     /// </summary>
     private async Task SendRegisterAsync()
     {
@@ -312,7 +312,7 @@ internal sealed class RelayClient : IRelayClient
             // Frames that fail to parse are skipped; one bad frame does not drop the connection.
             if (env is null) continue;
 
-            // Response demux (OVR-6 root cause): a frame echoing our rid
+            // Response demux: a frame echoing our rid
             // completes the matching RequestAsync and is NEVER dispatched to
             // the voice engine via Received.
             if (env.Rid is not null && _pending.TryRemove(env.Rid, out var tcs))

@@ -1,7 +1,7 @@
 namespace OvrPager.Engine.Net;
 
 /// <summary>
-/// Transport validation for the relay URL (security H2).
+/// Transport validation for the relay URL.
 /// <c>wss://</c> is always accepted; <c>ws://</c> is permitted
 /// only for loopback targets — never accepted against a remote host.
 /// </summary>

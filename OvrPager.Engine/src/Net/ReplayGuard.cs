@@ -3,8 +3,8 @@ using System.Text.Json;
 namespace OvrPager.Engine.Net;
 
 /// <summary>
-/// Replay / stale-message guard for signed ratchet message envelopes
-/// (security #9). Tracks seen <c>msgId</c> values in a bounded,
+/// Replay / stale-message guard for signed ratchet message envelopes.
+/// Tracks seen <c>msgId</c> values in a bounded,
 /// JSON-persisted cache and rejects anything outside the freshness window
 /// (and anything already seen).
 /// </summary>
